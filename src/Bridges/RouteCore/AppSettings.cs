@@ -46,11 +46,11 @@ internal sealed class AppSettings
                         break;
                     case "allowboth": s.AllowBothTransports = value; break;
                     case "netapproved":
-                        foreach (var id in kv[1].Split('|', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
+                        foreach (var id in kv[1].Split('|').Select(x => x.Trim()).Where(x => x.Length > 0))
                             if (!s.NetApproved.Contains(id)) s.NetApproved.Add(id);
                         break;
                     case "bleapproved":
-                        foreach (var id in kv[1].Split('|', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
+                        foreach (var id in kv[1].Split('|').Select(x => x.Trim()).Where(x => x.Length > 0))
                             if (!s.BleApproved.Contains(id)) s.BleApproved.Add(id);
                         break;
                     case "netsel":

@@ -262,6 +262,48 @@ sealed partial class StatusForm : Form
         return bar;
     }
 
+    private string[] _shownLog = [];
+
+    /// <summary>
+    /// スナップショットを1つ取り、カード・機器欄・動作ログ・競合バーを更新する（250ms ごと）。
+    /// </summary>
+    private void UpdateView()
+    {
+        var s = _snapshot();
+        // 空の名前は null で渡す（カードが「(未作成)」などを出す）
+        _bleCard.Update(s.BleEnabled, s.BleState, NullIfEmpty(s.BleDevice), NullIfEmpty(s.BlePort),
+            s.BleCount, s.BleLastMidiAt, s.BleRttMs, s.BleJitterMs);
+        _netCard.Update(s.NetEnabled, s.NetState, NullIfEmpty(s.NetPeer), NullIfEmpty(s.NetPort),
+            s.NetCount, s.NetLastMidiAt, s.NetRttMs, s.NetJitterMs);
+
+        if (_bleDevs.Expanded || _netDevs.Expanded) UpdateDeviceList();
+
+        // 動作ログは行が変わった時だけ書き直し、最新行までスクロール
+        if (!s.RecentLog.SequenceEqual(_shownLog))
+        {
+            _shownLog = s.RecentLog.ToArray();
+            _logBox.Lines = _shownLog;
+            _logBox.SelectionStart = _logBox.TextLength;
+            _logBox.ScrollToCaret();
+        }
+
+        // 両方接続 = 同じMIDIがDAWに2回届く → どちらを使うか尋ねる（速い方=スコアが小さい方を太字）
+        bool conflict = s.BleEnabled && s.NetEnabled
+            && s.BleState == EngineState.Connected && s.NetState == EngineState.Connected
+            && !_owner.AllowBothTransports;
+        if (conflict)
+        {
+            _bannerMsg.Text = L.T("Bluetoothとネットワークの両方が接続されているため、すべてのMIDIがDAWに2回届きます。\nどちらを使いますか？",
+                                  "Both Bluetooth and network are connected, so every message reaches the DAW twice.\nWhich one should be used?");
+            // 片方でもスコア未計測なら比較は false（どちらも通常表示）
+            _btnUseBle.Font = s.BleScore < s.NetScore ? _btnFontBold : _btnFontRegular;
+            _btnUseNet.Font = s.NetScore < s.BleScore ? _btnFontBold : _btnFontRegular;
+        }
+        _conflictBanner.Visible = conflict;
+    }
+
+    private static string? NullIfEmpty(string? s) => string.IsNullOrEmpty(s) ? null : s;
+
     /// <summary>機器行の幅（2列で折り返さない）。</summary>
     private int DeviceRowWidth()
         => Math.Max(180, (_cards.ClientSize.Width - 20) / 2 - 24);
