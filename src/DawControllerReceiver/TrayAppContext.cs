@@ -138,10 +138,10 @@ sealed class TrayAppContext : ApplicationContext
         }
         _settings.Save();
         string name = isBle ? "Bluetooth" : L.T("ネットワーク", "Network");
-        AddLog(enabled ? L.T(name + " を有効にしました", name + " enabled") : L.T(name + " を無効にしました", name + " disabled"));
+        AddLog(enabled ? L.T(name + "を有効にしました", name + " enabled") : L.T(name + "を無効にしました", name + " disabled"));
     }
 
-    private StatusSnapshot Snapshot()
+    public StatusSnapshot Snapshot()
     {
         var b = _ble;
         var n = _net;
@@ -266,7 +266,7 @@ sealed class TrayAppContext : ApplicationContext
         menu.Items.Add(L.T("状態を表示", "Show status"), null, (_, _) => ShowStatus());
         menu.Items.Add(L.T("ログを開く", "Open log"), null, (_, _) => _log.OpenInNotepad());
         menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add(L.T("終了", "Exit"), null, (_, _) => Quit());
+        menu.Items.Add(L.T("終了", "Exit"), null, (_, _) => ExitThread());
         return menu;
     }
 
@@ -277,7 +277,8 @@ sealed class TrayAppContext : ApplicationContext
         _form.Activate();
     }
 
-    private void Quit()
+    /// <summary>終了: エンジン・ポート・アイコンを片付けてからメッセージループを終える。</summary>
+    protected override void ExitThreadCore()
     {
         _tray.Visible = false;
         _ble?.Dispose();
@@ -286,6 +287,6 @@ sealed class TrayAppContext : ApplicationContext
         _netPort?.Owner.Dispose();
         _tray.Dispose();
         _form.Dispose();
-        ExitThread();
+        base.ExitThreadCore();
     }
 }

@@ -40,7 +40,6 @@ internal sealed class AppleMidiSession : IDisposable
     private volatile bool _peerLeft;        // 相手から BY を受けた
     private uint _peerSsrc;
     private long _ckPending = -1;           // 応答待ちの CK0 のタイムスタンプ1 (無ければ -1)
-    private int _lastSeq = -1;              // 最後に受けた RTP のシーケンス番号 (受信報告 RS 用)
     private long _lastActivityTicks = DateTime.Now.Ticks;
     private int _disposed;
 
@@ -201,7 +200,6 @@ internal sealed class AppleMidiSession : IDisposable
         }
         // RTP-MIDI: バージョン 2 の RTP ヘッダ (12 バイト + CSRC) の後に MIDI コマンド部
         if (!isData || p.Length <= 12 || (p[0] & 0xC0) != 0x80) return;
-        Volatile.Write(ref _lastSeq, (p[2] << 8) | p[3]);
         int header = 12 + 4 * (p[0] & 0x0F);
         if (p.Length <= header) return;
         foreach (var m in ParseMidiList(p.AsSpan(header)))
@@ -229,7 +227,7 @@ internal sealed class AppleMidiSession : IDisposable
         }
     }
 
-    /// <summary>接続中は 2 秒ごとにクロック同期を送り、受信済みシーケンス番号を報告する</summary>
+    /// <summary>接続中は 2 秒ごとにクロック同期を送る</summary>
     private async Task SyncLoopAsync(CancellationToken ct)
     {
         try
@@ -239,9 +237,6 @@ internal sealed class AppleMidiSession : IDisposable
                 await Task.Delay(SyncInterval, ct).ConfigureAwait(false);
                 if (!_connected) break;
                 SendClockSync();
-                // 受信報告 (RS): 相手がリカバリジャーナルを古い分から捨てられるように
-                int seq = Volatile.Read(ref _lastSeq);
-                if (seq >= 0) TrySend(_control, BuildFeedback((ushort)seq), _peerControl);
             }
         }
         catch (OperationCanceledException) { /* Dispose */ }
@@ -333,15 +328,6 @@ internal sealed class AppleMidiSession : IDisposable
         BinaryPrimitives.WriteUInt64BigEndian(p.AsSpan(12), ts1);
         BinaryPrimitives.WriteUInt64BigEndian(p.AsSpan(20), ts2);
         BinaryPrimitives.WriteUInt64BigEndian(p.AsSpan(28), ts3);
-        return p;
-    }
-
-    /// <summary>RS: FF FF 'R' 'S', SSRC, 受信済みシーケンス番号 (上位 16 ビット)</summary>
-    private byte[] BuildFeedback(ushort seq)
-    {
-        var p = NewCommand("RS", 12);
-        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(4), _ssrc);
-        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(8), (uint)seq << 16);
         return p;
     }
 
