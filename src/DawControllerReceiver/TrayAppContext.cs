@@ -82,8 +82,8 @@ sealed class TrayAppContext : ApplicationContext
                 AddLog(L.T("MIDIポートを開きました: " + mm.PortName, "MIDI port opened: " + mm.PortName));
                 return new MidiPort(mm.PortName, m => mm.Send(m), mm);
             }
-            AddLog(L.T($"「{name}」が見つかりません (あるポート: {string.Join(", ", WinMmMidiOut.ListPorts())})",
-                       $"\"{name}\" not found (ports: {string.Join(", ", WinMmMidiOut.ListPorts())})"));
+            var ports = string.Join(", ", WinMmMidiOut.ListPorts());
+            AddLog(L.T($"「{name}」が見つかりません (あるポート: {ports})", $"\"{name}\" not found (ports: {ports})"));
         }
         catch (Exception ex)
         {
