@@ -133,6 +133,13 @@ public class JobTests
 
             App.ClickRow("Test Session", "Forget");
             App.Wait(() => ctx.NetConnectedName == null);
+
+            // ConnectNow for a device that is not approved: the session stays
+            ((NetworkMidiEngine)typeof(TrayAppContext).GetField("_net", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .GetValue(ctx)!).ConnectNow("Test Session");
+            App.Wait(() => ctx.NetConnectedName == "Test Session", 20);
+            Thread.Sleep(1000);
+            Assert.Equal("Test Session", ctx.NetConnectedName);
         }, () =>
         {
             Console.SetOut(stdout);

@@ -152,6 +152,7 @@ public sealed class NetworkMidiEngine : IDisposable
                                                                  retries: 2, cancellationToken: ct);
                 MergeDiscovered(hosts);
                 var discovered = _discovered;
+                _switchRequested = false;         // 未接続での選択が再評価そのもの (残すと接続直後に切断してしまう)
                 var target = _connectRequest;
                 if (target is not null && DateTime.Now - _connectRequestAt > TimeSpan.FromSeconds(20))
                 {
