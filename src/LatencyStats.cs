@@ -55,7 +55,7 @@ internal sealed class LatencyStats
     /// <summary>選択候補の並べ替え用スコア = 平均遅延 + ジッタ×2 (小さいほど良い)</summary>
     public double? Score
     {
-        get { double? a = Average, j = Jitter; return a == null ? null : (double?)(a.Value + (j ?? 0) * 2); }
+        get { double? a = Average, j = Jitter; return a == null ? null : a.Value + (j ?? 0) * 2; }
     }
 
     private bool IsFreshUnlocked() => _samples.Count > 0 && DateTime.Now - _lastAdd <= Freshness;

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using DawControllerBleReceiver;
 using Zeroconf;
 
 namespace DawControllerBleReceiver;
@@ -47,7 +45,7 @@ public sealed class NetworkMidiEngine : IDisposable
     public double? JitterMs => _session?.JitterMs;
 
     /// <summary>遅延スコア [ms] = RTT + ジッタ×2 (小さいほど良い)</summary>
-    public double? LatencyScore => LastRttMs is double r ? r + (JitterMs ?? 0) * 2.0 : (double?)null;
+    public double? LatencyScore => LastRttMs is double r ? r + (JitterMs ?? 0) * 2.0 : null;
 
     /// <summary>ポーリングパネル用の列挙済み AppleMIDI 機器一覧 (名前, IP, ポート)</summary>
     public (string Name, string Ip, int Port)[] Discovered => _discovered;
@@ -223,7 +221,6 @@ public sealed class NetworkMidiEngine : IDisposable
                     SetState(EngineState.Scanning);
                     await Task.Delay(2000, ct);
                 }
-                sess = null;
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex)
