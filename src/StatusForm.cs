@@ -138,7 +138,7 @@ sealed partial class StatusForm : Form
         _netCard = new TransportCard("\uE701", L.T("ネットワーク (Wi-Fi)", "Network (Wi-Fi)"),
             onToggle: enabled => _onToggle(false, enabled));
 
-        var cards = new TableLayoutPanel
+        _cards = new TableLayoutPanel
         {
             Dock = DockStyle.Top,
             AutoSize = true,
@@ -146,21 +146,20 @@ sealed partial class StatusForm : Form
             RowCount = 2,
             Padding = new Padding(10, 10, 10, 4),
         };
-        _cards = cards;
-        cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
-        cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
-        cards.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        cards.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        cards.Controls.Add(_bleCard, 0, 0);
-        cards.Controls.Add(_netCard, 1, 0);
+        _cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
+        _cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
+        _cards.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        _cards.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        _cards.Controls.Add(_bleCard, 0, 0);
+        _cards.Controls.Add(_netCard, 1, 0);
 
         _bleDevs = new DeviceSection(owner.BleApprovedNames.Count == 0);
         _netDevs = new DeviceSection(owner.NetApprovedNames.Count == 0);
         _bleDevs.ExpandedChanged += () => { if (_bleDevs.Expanded) UpdateDeviceList(); };
         _netDevs.ExpandedChanged += () => { if (_netDevs.Expanded) UpdateDeviceList(); };
-        cards.Controls.Add(_bleDevs, 0, 1);
-        cards.Controls.Add(_netDevs, 1, 1);
-        cards.Resize += (_, _) => ResizeDeviceRows();
+        _cards.Controls.Add(_bleDevs, 0, 1);
+        _cards.Controls.Add(_netDevs, 1, 1);
+        _cards.Resize += (_, _) => ResizeDeviceRows();
 
         // ---- 動作ログ（折りたたみ可） ----
         _logToggle = new Label
@@ -193,7 +192,7 @@ sealed partial class StatusForm : Form
         Controls.Add(_logPanel);       // Fill は最後
         _conflictBanner = BuildConflictBanner();   // 競合したらここに出す
         Controls.Add(_logToggle);
-        Controls.Add(cards);
+        Controls.Add(_cards);
         Controls.Add(_conflictBanner);
         Controls.Add(menu);            // Top は最後に置くとメニューが最上部に来る
 
@@ -330,7 +329,7 @@ sealed partial class StatusForm : Form
         var blue = Color.FromArgb(0, 110, 220);
 
         // ---- 左列: Bluetooth ----
-        var bleRows = new List<(string line, string text, Color color, string? btn, Action? act)>();
+        var bleRows = new List<(string key, string text, Color color, string? btn, Action? act)>();
         string? bleConnected = _owner.BleConnectedName;
         foreach (var name in _owner.BleApprovedNames)
         {
@@ -356,7 +355,7 @@ sealed partial class StatusForm : Form
         // ---- 右列: ネットワーク ----
         string? netConnected = _owner.NetConnectedName;
         var netDiscovered = _owner.NetDiscovered;
-        var netRows = new List<(string line, string text, Color color, string? btn, Action? act)>();
+        var netRows = new List<(string key, string text, Color color, string? btn, Action? act)>();
         foreach (var name in _owner.NetApprovedNames)
         {
             bool isConnected = name.Equals(netConnected, StringComparison.OrdinalIgnoreCase);
@@ -369,21 +368,20 @@ sealed partial class StatusForm : Form
         foreach (var d in netDiscovered)
         {
             if (_owner.NetApprovedNames.Any(a => a.Equals(d.Name, StringComparison.OrdinalIgnoreCase))) continue;
-            string name = d.Name;
-            netRows.Add(("NC|" + name + "|" + d.Source, NetDisplay(name) + "　(" + d.Source + ")", Color.Black,
-                L.T("接続する", "Connect"), () => _owner.ApproveNet(name)));
+            netRows.Add(("NC|" + d.Name + "|" + d.Source, NetDisplay(d.Name) + "　(" + d.Source + ")", Color.Black,
+                L.T("接続する", "Connect"), () => _owner.ApproveNet(d.Name)));
         }
         if (netRows.Count == 0)
             netRows.Add(("nempty", L.T("（見つかりません — 同じWi-Fiにいますか？）", "(none found — same Wi-Fi?)"), Color.Gray, null, null));
 
-        string sig = string.Join("\n", bleRows.Concat(netRows).Select(r => r.line + r.text + r.btn));
+        string sig = string.Join("\n", bleRows.Concat(netRows).Select(r => r.key + r.text + r.btn));
         if (sig == _devSignature) return;
         _devSignature = sig;
         RebuildColumn(_bleDevs.List, bleRows);
         RebuildColumn(_netDevs.List, netRows);
     }
 
-    private void RebuildColumn(FlowLayoutPanel col, List<(string line, string text, Color color, string? btn, Action? act)> rows)
+    private void RebuildColumn(FlowLayoutPanel col, List<(string key, string text, Color color, string? btn, Action? act)> rows)
     {
         col.SuspendLayout();
         foreach (var old in col.Controls.Cast<Control>().ToList()) { col.Controls.Remove(old); old.Dispose(); }
@@ -396,8 +394,7 @@ sealed partial class StatusForm : Form
             if (r.btn != null)
             {
                 var b = new Button { Dock = DockStyle.Right, AutoSize = true, Text = r.btn };
-                var act = r.act;
-                b.Click += (_, _) => act?.Invoke();
+                b.Click += (_, _) => r.act?.Invoke();
                 line.Controls.Add(b);
             }
             col.Controls.Add(line);
