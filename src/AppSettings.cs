@@ -12,7 +12,7 @@ internal sealed class AppSettings
     public List<string> NetApproved { get; } = new();
     public List<string> BleApproved { get; } = new();
 
-    private static string PathFor()
+    private static string SettingsPath()
     {
         var dir = Path.Combine(
             System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
@@ -26,7 +26,7 @@ internal sealed class AppSettings
         var s = new AppSettings();
         try
         {
-            foreach (var line in File.ReadAllLines(PathFor()))
+            foreach (var line in File.ReadAllLines(SettingsPath()))
             {
                 // Split at the FIRST '=' only.
                 var kv = line.Split('=', 2);
@@ -77,7 +77,7 @@ internal sealed class AppSettings
                 UiLanguage.English  => "en",
                 _                   => "auto",
             };
-            File.WriteAllLines(PathFor(), new[]
+            File.WriteAllLines(SettingsPath(), new[]
             {
                 $"ble={(BleEnabled ? 1 : 0)}",
                 $"net={(NetEnabled ? 1 : 0)}",

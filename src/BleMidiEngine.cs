@@ -31,7 +31,7 @@ public sealed class BleMidiEngine : IDisposable
     /// Phase of the last time-stamp against our own monotonic clock. NaN until the first
     /// message arrives, and again after a silence of more than 3 seconds.
     /// </summary>
-    private double _lastD = double.NaN;
+    private double _lastOffset = double.NaN;
     private readonly Stopwatch _rxClock = Stopwatch.StartNew();
 
     private long _totalMessages;
@@ -112,7 +112,7 @@ public sealed class BleMidiEngine : IDisposable
     private DateTime _lastRateLimitedAt = DateTime.MinValue;
     private void LogRateLimited(string msg)
     {
-        if (msg == _lastRateLimitedMsg && (DateTime.Now - _lastRateLimitedAt).TotalSeconds < JoinSeconds) return;
+        if (msg == _lastRateLimitedMsg && (DateTime.Now - _lastRateLimitedAt).TotalSeconds < 60) return;
         _lastRateLimitedMsg = msg;
         _lastRateLimitedAt = DateTime.Now;
         Log?.Invoke(msg);
@@ -182,7 +182,7 @@ public sealed class BleMidiEngine : IDisposable
         name is not null && _approved.Any(a => string.Equals(a, name, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>For the next 60 seconds, connect to any MIDI device found and remember its name.</summary>
-    public void ArmConnect() => _armedUntil = DateTime.Now.AddSeconds(60);
+    public void ArmConnect() => _armedUntil = DateTime.Now.AddSeconds(JoinSeconds);
 
     private bool Armed => DateTime.Now < _armedUntil;
 
@@ -426,14 +426,14 @@ public sealed class BleMidiEngine : IDisposable
             double d = phase - t;
             if (d < 0) d += 8192.0;
             // a long silence restarts the phase comparison
-            if (LastMidiAt.HasValue && (DateTime.Now - LastMidiAt.Value).TotalSeconds > 3) _lastD = double.NaN;
-            if (!double.IsNaN(_lastD))
+            if (LastMidiAt.HasValue && (DateTime.Now - LastMidiAt.Value).TotalSeconds > 3) _lastOffset = double.NaN;
+            if (!double.IsNaN(_lastOffset))
             {
                 // unwrap across the 8192 ms time-stamp rollover
-                if (d - _lastD > 4096.0) d -= 8192.0;
-                else if (d - _lastD < -4096.0) d += 8192.0;
+                if (d - _lastOffset > 4096.0) d -= 8192.0;
+                else if (d - _lastOffset < -4096.0) d += 8192.0;
             }
-            _lastD = d;
+            _lastOffset = d;
             _arrival.Add(d);
         }
 
