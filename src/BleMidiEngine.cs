@@ -56,6 +56,7 @@ public sealed class BleMidiEngine : IDisposable
     private DateTime _armedUntil = DateTime.MinValue;
     private DateTime _rejectCooldownUntil = DateTime.MinValue;
     private readonly object _candLock = new();
+    private readonly object _linkLock = new();   // the disconnect event and the watchdog may restart or clean up at once
     private readonly Dictionary<string, (string label, int rssi, DateTime seenAt)> _cands = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<ulong, (bool hasService, string? name, DateTime seenAt)> _addrInfo = new();
 
@@ -89,22 +90,25 @@ public sealed class BleMidiEngine : IDisposable
     private void StartScanning()
     {
         if (_disposed) return;
-        try
+        lock (_linkLock)
         {
-            try { _watcher?.Stop(); } catch { }
-            var w = new BluetoothLEAdvertisementWatcher { ScanningMode = BluetoothLEScanningMode.Active };
-            w.Received += OnAdvertisementReceived;
-            // Only ever set _watcher AFTER a successful Start.
-            w.Start();
-            _watcher = w;
-            SetState(EngineState.Scanning); Log?.Invoke(L.T("機器を探しています…", "Looking for device…"));
-        }
-        catch (Exception ex)
-        {
-            LogRateLimited(L.T("機器の探索を開始できません: " + ex.Message + " (PCのBluetoothがオフ?)",
-                               "Cannot start scanning: " + ex.Message + " (Is Bluetooth off?)"));
-            SetState(EngineState.Scanning);
-            _watcher = null;
+            try
+            {
+                try { _watcher?.Stop(); } catch { }
+                var w = new BluetoothLEAdvertisementWatcher { ScanningMode = BluetoothLEScanningMode.Active };
+                w.Received += OnAdvertisementReceived;
+                // Only ever set _watcher AFTER a successful Start.
+                w.Start();
+                _watcher = w;
+                SetState(EngineState.Scanning); Log?.Invoke(L.T("機器を探しています…", "Looking for device…"));
+            }
+            catch (Exception ex)
+            {
+                LogRateLimited(L.T("機器の探索を開始できません: " + ex.Message + " (PCのBluetoothがオフ?)",
+                                   "Cannot start scanning: " + ex.Message + " (Is Bluetooth off?)"));
+                SetState(EngineState.Scanning);
+                _watcher = null;
+            }
         }
     }
 
@@ -290,12 +294,13 @@ public sealed class BleMidiEngine : IDisposable
     private async Task<ConnectResult> ConnectAndSubscribeAsync(ulong address, string? advName)
     {
         var t0 = DateTime.Now;   // time the whole connect; tells us what's slow
+        bool armed = Armed;      // the Connect window as it stood when the device was found; it may lapse while connecting
         _device = await BluetoothLEDevice.FromBluetoothAddressAsync(address)
             .AsTask().WaitAsync(TimeSpan.FromSeconds(15));
         if (_device is null) { Log?.Invoke(L.T("接続できませんでした (機器が応答しません)", "Could not connect (device not responding)")); return ConnectResult.Failed; }
 
         var devName = string.IsNullOrWhiteSpace(_device.Name) ? null : _device.Name;
-        if (!Armed && !IsApproved(devName))
+        if (!armed && !IsApproved(devName))
         {
             if (devName is not null) lock (_candLock) _cands[devName] = (devName, -127, DateTime.Now);
             Log?.Invoke(devName is null
@@ -371,7 +376,7 @@ public sealed class BleMidiEngine : IDisposable
         if (_disposed) { CleanupDevice(); return ConnectResult.Rejected; }
 
         // an armed connect remembers the device so it is approved from now on
-        if (Armed)
+        if (armed)
         {
             _armedUntil = DateTime.MinValue;
             string? learned = string.IsNullOrWhiteSpace(_device.Name) ? null : _device.Name;
@@ -507,15 +512,18 @@ public sealed class BleMidiEngine : IDisposable
 
     private void CleanupDevice()
     {
-        try
+        lock (_linkLock)
         {
-            foreach (var ch in _midiChars) ch.ValueChanged -= OnMidiNotify;
-            foreach (var s in _midiServices) try { s.Dispose(); } catch { }
-            if (_device is not null) { _device.ConnectionStatusChanged -= OnConnectionStatusChanged; _device.Dispose(); }
+            try
+            {
+                foreach (var ch in _midiChars) ch.ValueChanged -= OnMidiNotify;
+                foreach (var s in _midiServices) try { s.Dispose(); } catch { }
+                if (_device is not null) { _device.ConnectionStatusChanged -= OnConnectionStatusChanged; _device.Dispose(); }
+            }
+            catch { }
+            _midiChars.Clear(); _midiServices.Clear();
+            _device = null;
         }
-        catch { }
-        _midiChars.Clear(); _midiServices.Clear();
-        _device = null;
     }
 
     public void Dispose()
