@@ -231,6 +231,7 @@ public sealed class NetworkMidiEngine : IDisposable
                 try { await Task.Delay(3000, ct); } catch { break; }
             }
         }
+        DisposeSession();   // 停止と接続確立が重なると Dispose の後にセッションが保存される — ループを抜けたら必ず閉じる
     }
 
     /// <summary>同じログ行は60秒に1回だけ出す</summary>
